@@ -15,13 +15,16 @@ namespace UnityEngine
 
         public string name { get; set; }
 
-        /// <summary>A destroyed GameObject takes its components with it, as in the engine.</summary>
+        /// <summary>A destroyed GameObject takes its components and children with it, as in the engine.</summary>
         public static void Destroy(Object obj)
         {
             obj._destroyed = true;
-            if (obj is GameObject go)
-                foreach (var c in go.Components)
-                    c._destroyed = true;
+            if (!(obj is GameObject go))
+                return;
+            foreach (var child in go.transform.Children)
+                Destroy(child.gameObject);
+            foreach (var c in go.Components)
+                c._destroyed = true;
         }
 
         // Example: after Destroy(proj.gameObject), proj == null is true while the reference lives.
@@ -108,7 +111,7 @@ namespace UnityEngine
 
     public class Transform : Component
     {
-        readonly List<Transform> _children = new List<Transform>();
+        internal readonly List<Transform> Children = new List<Transform>();
 
         /// <summary>World position; a parent does not move its children here.</summary>
         public Vector3 position { get; set; }
@@ -118,18 +121,18 @@ namespace UnityEngine
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
-            parent?._children.Remove(this);
+            parent?.Children.Remove(this);
             parent = p;
-            p._children.Add(this);
+            p.Children.Add(this);
         }
 
         public void SetAsLastSibling()
         {
-            parent._children.Remove(this);
-            parent._children.Add(this);
+            parent.Children.Remove(this);
+            parent.Children.Add(this);
         }
 
-        public Transform Find(string n) => _children.Find(c => c.gameObject.name == n);
+        public Transform Find(string n) => Children.Find(c => c.gameObject.name == n);
     }
 
     public class RectTransform : Transform
