@@ -157,14 +157,14 @@ namespace CombatCues
 
             // The sign of the cross product of two edges gives the winding, so the inside test
             // works for either vertex order.
-            float unit = Math.Sign(abx * cay - aby * cax);
-            float des = unit * (apx * aby - apy * abx), e1p = unit * (bpx * bcy - bpy * bcx),
-                e2p = unit * (cpx * cay - cpy * cax);
+            float winding = Math.Sign(abx * cay - aby * cax);
+            float e0p = winding * (apx * aby - apy * abx), e1p = winding * (bpx * bcy - bpy * bcx),
+                e2p = winding * (cpx * cay - cpy * cax);
             float q = (float)Math.Sqrt(Math.Min(d1, Math.Min(d2, d3)));
 
             // Inside when the point is on the same side of all three edges; the magnitude is
             // always the nearest edge distance.
-            return (des <= 0f && e1p <= 0f && e2p <= 0f) || (des >= 0f && e1p >= 0f && e2p >= 0f) ? -q : q;
+            return (e0p <= 0f && e1p <= 0f && e2p <= 0f) || (e0p >= 0f && e1p >= 0f && e2p >= 0f) ? -q : q;
         }
 
         static float Clamp01(float f)
