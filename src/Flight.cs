@@ -92,9 +92,9 @@ namespace CombatCues
         static float ClosestOnSegment(V3 a, V3 b, V3 p, out float dist)
         {
             var ab = b - a;
-            float t = V3.Dot(ab, ab);
+            float lengthSquared = V3.Dot(ab, ab);
             // A zero-length step has no direction, so the closest point is its start.
-            float param = t > 0f ? Math.Max(0f, Math.Min(1f, V3.Dot(p - a, ab) / t)) : 0f;
+            float param = lengthSquared > 0f ? Math.Max(0f, Math.Min(1f, V3.Dot(p - a, ab) / lengthSquared)) : 0f;
 
             dist = (a + ab * param - p).Length;
             return param;
